@@ -127,6 +127,8 @@ namespace ConfigFileEditor
             {
                 if (IsRoot)
                 {
+                    // parse first: a failed LoadXml would leave the document empty
+                    new XmlDocument().LoadXml(value);
                     ((XmlDocument)Xml).PreserveWhitespace=true;
                     ((XmlDocument)Xml).LoadXml(value);
                 }
@@ -144,6 +146,8 @@ namespace ConfigFileEditor
                     }
                     else
                     {
+                        // parse on a copy first: a failed InnerXml would leave the section empty
+                        Xml.CloneNode(false).InnerXml = value;
                         Xml.InnerXml = value;
                     }
                 }

@@ -75,7 +75,7 @@ namespace ConfigFileEditor
                 XmlElement add = doc.CreateElement("add");
                 doc["configProtectedData"]["providers"].AppendChild(add);
                 add.Attributes.Append(doc.CreateAttribute("name")).Value = nameTxtbox.Text;
-                add.Attributes.Append(doc.CreateAttribute("type")).Value = "SignatureProtectedConfigurationProvider.SignatureProtectedConfigurationProvider";
+                add.Attributes.Append(doc.CreateAttribute("type")).Value = "SignatureProtectedConfigurationProvider.SignatureProtectedConfigurationProvider, SignatureProtectedConfigurationProvider";
                 add.Attributes.Append(doc.CreateAttribute("description")).Value = descTxtBox.Text;
                 doc["configProtectedData"]["providers"].AppendChild(doc.CreateTextNode("\r\n\t"));
                 doc.AppendChild(doc.CreateWhitespace("\r\n"));

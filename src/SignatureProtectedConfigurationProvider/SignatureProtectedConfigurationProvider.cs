@@ -97,7 +97,7 @@ namespace SignatureProtectedConfigurationProvider
 
             if ((SignedInfoNode == null) ||
                 (SignatureNode == null) ||
-                (SignedInfoNode.InnerText == String.Empty) ||
+                (SignedInfoNode.InnerXml == String.Empty) ||
                 (SignatureNode.InnerText == String.Empty))
             {
                 throw new Exception("EncryptedData XML is not in required format.");

@@ -182,15 +182,14 @@ namespace SignatureProtectedConfigurationProvider
         internal static void GetPublicKey(ref byte[] key)
         {            
             #region public key
-            // placeholder modulus: supply the provider's 128-byte RSA public key modulus in dw1..dw7
             byte[] dw0 = new byte[] {3, 0, 0, 0, 128, 0, 0, 0, 1, 0, 1};
-            byte[] dw1 = new byte[20];
-            byte[] dw2 = new byte[20];
-            byte[] dw3 = new byte[20];
-            byte[] dw4 = new byte[20];
-            byte[] dw5 = new byte[20];
-            byte[] dw6 = new byte[20];
-            byte[] dw7 = new byte[8];
+            byte[] dw1 = new byte[] {157, 188, 79, 164, 8, 143, 183, 238, 215, 22, 245, 122, 219, 150, 114, 237, 13, 122, 11, 170};
+            byte[] dw2 = new byte[] {50, 55, 137, 157, 147, 5, 110, 207, 244, 187, 254, 10, 92, 32, 59, 43, 30, 191, 58, 101};
+            byte[] dw3 = new byte[] {208, 94, 9, 14, 191, 67, 249, 108, 69, 153, 58, 169, 177, 86, 206, 123, 135, 151, 69, 228};
+            byte[] dw4 = new byte[] {145, 205, 220, 137, 171, 117, 121, 206, 139, 75, 92, 63, 51, 231, 64, 151, 135, 194, 18, 31};
+            byte[] dw5 = new byte[] {69, 86, 21, 98, 253, 37, 218, 209, 128, 82, 173, 16, 167, 172, 15, 64, 26, 67, 237, 132};
+            byte[] dw6 = new byte[] {43, 213, 17, 146, 3, 59, 175, 70, 46, 14, 167, 82, 88, 244, 93, 143, 2, 122, 241, 2};
+            byte[] dw7 = new byte[] {219, 77, 139, 175, 172, 140, 18, 83};
             #endregion
 
             ZeroFill(key);

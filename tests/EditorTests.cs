@@ -1,0 +1,245 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml;
+using ConfigFileEditor;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Forms")]
+    public class EditorTests
+    {
+        private const string Settings = "<appSettings>\n    <add key=\"Colour\" value=\"blue\" />\n  </appSettings>";
+        private const string Connections = "<connectionStrings>\n    <clear />\n    <add name=\"Orders\" connectionString=\"Data Source=orders\" />\n  </connectionStrings>";
+        private const string Bare = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n  <appSettings />\n</configuration>\n";
+
+        /// <summary>Opens the file as Program does, and shows the window</summary>
+        private static MainForm Open(string path)
+        {
+            MainForm form = new MainForm();
+            form.OpenFile(path);
+            form.Show();
+            return form;
+        }
+
+        private static TreeNode Root(MainForm form)
+        {
+            return Ui.Find<TreeView>(form, "configTreeView").Nodes[0];
+        }
+
+        private static string Select(MainForm form, int section)
+        {
+            TreeView tree = Ui.Find<TreeView>(form, "configTreeView");
+            tree.SelectedNode = section < 0 ? tree.Nodes[0] : tree.Nodes[0].Nodes[section];
+            return Ui.Find<TextBox>(form, "contentsTextBox").Text;
+        }
+
+        private static string Document(MainForm form)
+        {
+            return ((ConfigNode)Root(form).Tag).Contents;
+        }
+
+        private static void Apply(MainForm form, string text, params Action<Form>[] handlers)
+        {
+            Ui.Find<TextBox>(form, "contentsTextBox").Text = text;
+            Ui.Answer(() => Ui.Menu(form, "applyToolStripMenuItem"), handlers);
+        }
+
+        private static Action<Form> EnterKey(string key)
+        {
+            return delegate (Form dialog)
+            {
+                Ui.Find<TextBox>(dialog, "keyTextBox").Text = key;
+                Ui.Click(dialog, "okButton");
+            };
+        }
+
+        [Fact]
+        public void E1_open_lists_the_sections()
+        {
+            string text = Fixtures.Config(Settings, Fixtures.Signed(Connections, false));
+            Ui.Run(delegate
+            {
+                using (MainForm form = Open(Fixtures.WriteFile(text)))
+                {
+                    TreeNode root = Root(form);
+                    Assert.Equal("app.config", root.Text);
+                    Assert.Equal(new string[] { "configProtectedData", "appSettings", "connectionStrings (Signer)" }, root.Nodes.Cast<TreeNode>().Select(n => n.Text));
+                    Assert.All(root.Nodes.Cast<TreeNode>(), n => Assert.IsType<ConfigNode>(n.Tag));
+                    Assert.Equal(text, Document(form));
+                }
+            });
+        }
+
+        [Fact]
+        public void E2_view_shows_verified_contents_and_errors()
+        {
+            string text = Fixtures.Config(Settings, Fixtures.Signed(Connections, false), Fixtures.Signed(Settings, false).Replace("blue", "green").Replace("appSettings", "altered"),
+                "<broken configProtectionProvider=\"Broken\"><EncryptedData /></broken>")
+                .Replace("    </providers>", "      <add name=\"Broken\" type=\"No.Such.Provider, Nowhere\" />\n    </providers>");
+            Ui.Run(delegate
+            {
+                MainForm form = null;
+                Ui.Answer(() => form = Open(Fixtures.WriteFile(text)), Ui.Message("broken: "));
+                using (form)
+                {
+                    Assert.Equal(5, Root(form).Nodes.Count);
+                    Assert.Equal(text, Select(form, -1));
+                    Assert.Equal("\n    <add key=\"Colour\" value=\"blue\" />\n  ", Select(form, 1));
+                    Assert.Equal("\n    <clear />\n    <add name=\"Orders\" connectionString=\"Data Source=orders\" />\n  ", Select(form, 2));
+
+                    string shown = null;
+                    Ui.Answer(() => shown = Select(form, 3), Ui.Message("The signed configuration section has been altered and could not be verified."));
+                    Assert.True(((ConfigNode)Root(form).Nodes[3].Tag).HasError);
+                    Assert.StartsWith("<EncryptedData>", shown);
+                }
+            });
+        }
+
+        [Fact]
+        public void E3_apply_edits_plain_sections_and_the_root_and_refuses_the_rest()
+        {
+            string text = Fixtures.Config(Settings, Fixtures.Signed(Connections, false));
+            Ui.Run(delegate
+            {
+                using (MainForm form = Open(Fixtures.WriteFile(text)))
+                {
+                    Select(form, 1);
+                    Apply(form, "<add key=\"Colour\" value=\"green\" />");
+                    string edited = text.Replace(Settings, "<appSettings><add key=\"Colour\" value=\"green\" /></appSettings>");
+                    Assert.Equal(edited, Document(form));
+
+                    Apply(form, "<add key=", Ui.Message(""));
+                    Select(form, 2);
+                    Apply(form, "<clear />", Ui.Message("Provider is read only and cannot perform encryption."));
+                    Assert.Equal(edited, Document(form));
+
+                    Select(form, -1);
+                    Apply(form, Bare);
+                    Assert.Equal(new string[] { "appSettings" }, Root(form).Nodes.Cast<TreeNode>().Select(n => n.Text));
+                    Assert.Equal(Bare, Document(form));
+                }
+            });
+        }
+
+        [Fact]
+        public void E4_sign_and_E6_save_give_a_file_the_application_reads()
+        {
+            string path = Fixtures.WriteFile(Fixtures.Config(Settings, Connections));
+            Ui.Run(delegate
+            {
+                using (MainForm form = Open(path))
+                {
+                    string contents = Select(form, 1);
+                    Ui.Answer(() => Ui.Menu(form, "signToolStripMenuItem"), EnterKey(Fixtures.KeyXml));
+                    Assert.Equal("appSettings (Signer)", Root(form).Nodes[1].Text);
+                    Assert.Equal(contents, Ui.Find<TextBox>(form, "contentsTextBox").Text);
+
+                    Select(form, 2);
+                    Ui.Answer(() => Ui.Menu(form, "signObfuscateToolStripMenuItem"), EnterKey(Fixtures.KeyXml));
+                    Assert.Equal("connectionStrings (Signer)", Root(form).Nodes[2].Text);
+                    Assert.DoesNotContain("Orders", ((ConfigNode)Root(form).Nodes[2].Tag).Xml.InnerXml);
+
+                    Ui.Menu(form, "saveToolStripMenuItem");
+                }
+            });
+            int exitCode;
+            string output = Fixtures.RunExample(path, out exitCode);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Colour = blue", output);
+            Assert.Contains("Orders = Data Source=orders", output);
+        }
+
+        [Fact]
+        public void E4_sign_refuses_a_file_without_the_provider_and_a_bad_key()
+        {
+            string text = Fixtures.Config(Settings);
+            Ui.Run(delegate
+            {
+                using (MainForm form = Open(Fixtures.WriteFile(Bare)))
+                {
+                    Select(form, 0);
+                    Ui.Answer(() => Ui.Menu(form, "signToolStripMenuItem"), Ui.Message("Provider Element"));
+                }
+                using (MainForm form = Open(Fixtures.WriteFile(text)))
+                {
+                    Select(form, 1);
+                    Ui.Answer(() => Ui.Menu(form, "signToolStripMenuItem"),
+                        EnterKey("<RSAKeyValue>"), Ui.Message("Invalid XML"),
+                        EnterKey("<RSAKeyValue />"), Ui.Message("Invalid RSA Public/Private key XML"),
+                        dialog => Ui.Click(dialog, "cancelButton"));
+                    Assert.Equal(text, Document(form));
+                    Assert.Equal("appSettings", Root(form).Nodes[1].Text);
+                }
+            });
+        }
+
+        [Fact]
+        public void E5_provider_element_is_generated_copied_and_added()
+        {
+            Ui.Run(delegate
+            {
+                using (MainForm form = Open(Fixtures.WriteFile(Bare)))
+                {
+                    Ui.Answer(() => Ui.Menu(form, "providerElementToolStripMenuItem"), delegate (Form dialog)
+                    {
+                        Ui.Find<TextBox>(dialog, "nameTxtbox").Text = "Signer";
+                        string element = Ui.Find<TextBox>(dialog, "keyTextBox").Text;
+                        Assert.Contains("<add name=\"Signer\" type=\"" + Fixtures.SignerType + "\"", element);
+                        Ui.Find<Button>(dialog, "clipButton").PerformClick();
+                        Assert.Equal(element, Clipboard.GetText());
+                        Ui.Click(dialog, "addToConfigButton");
+                    });
+                    Assert.Equal(new string[] { "appSettings", "configProtectedData" }, Root(form).Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                    // the file can now be signed with the entry it was given
+                    Select(form, 0);
+                    Ui.Answer(() => Ui.Menu(form, "signToolStripMenuItem"), EnterKey(Fixtures.KeyXml));
+                    Assert.Equal("appSettings (Signer)", Root(form).Nodes[0].Text);
+                }
+            });
+        }
+
+        [Fact]
+        public void E6_save_writes_the_document_back_as_it_is()
+        {
+            string text = Fixtures.Config(Settings);
+            string path = Fixtures.WriteFile(text);
+            Ui.Run(delegate
+            {
+                using (MainForm form = Open(path))
+                {
+                    Select(form, 1);
+                    Apply(form, "\n    <add key=\"Colour\" value=\"green\" />\n  ");
+                    Ui.Menu(form, "saveToolStripMenuItem");
+                }
+            });
+            Assert.Equal(text.Replace("blue", "green"), File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void ElementDialog_adds_into_existing_providers_and_needs_configuration()
+        {
+            XmlDocument document = new XmlDocument();
+            document.LoadXml(Fixtures.Config(Settings));
+            XmlDocument noConfiguration = new XmlDocument();
+            noConfiguration.LoadXml("<settings />");
+            Ui.Run(delegate
+            {
+                Ui.Answer(() => ElementDialog.Show(null, document), delegate (Form dialog)
+                {
+                    Ui.Find<TextBox>(dialog, "nameTxtbox").Text = "Second";
+                    Ui.Click(dialog, "addToConfigButton");
+                });
+                Ui.Answer(() => ElementDialog.Show(null, noConfiguration),
+                    dialog => Ui.Click(dialog, "addToConfigButton"),
+                    Ui.Message("configuration section does not exist. Create configuration section and try again."));
+            });
+            Assert.Equal(new string[] { "Signer", "Second" }, document.SelectNodes("/configuration/configProtectedData/providers/add/@name").Cast<XmlNode>().Select(n => n.Value));
+            Assert.Equal(1, document.SelectNodes("/configuration/configProtectedData").Count);
+            Assert.Equal("<settings />", noConfiguration.OuterXml);
+        }
+    }
+}
