@@ -11,8 +11,6 @@ namespace Tests
     [Collection("Forms")]
     public class EditorTests
     {
-        private const string Settings = "<appSettings>\n    <add key=\"Colour\" value=\"blue\" />\n  </appSettings>";
-        private const string Connections = "<connectionStrings>\n    <clear />\n    <add name=\"Orders\" connectionString=\"Data Source=orders\" />\n  </connectionStrings>";
         private const string Bare = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n  <appSettings />\n</configuration>\n";
 
         /// <summary>Opens the file as Program does, and shows the window</summary>
@@ -59,7 +57,7 @@ namespace Tests
         [Fact]
         public void E1_open_lists_the_sections()
         {
-            string text = Fixtures.Config(Settings, Fixtures.Signed(Connections, false));
+            string text = Fixtures.Config(Fixtures.Settings, Fixtures.Signed(Fixtures.Connections, false));
             Ui.Run(delegate
             {
                 using (MainForm form = Open(Fixtures.WriteFile(text)))
@@ -76,7 +74,7 @@ namespace Tests
         [Fact]
         public void E2_view_shows_verified_contents_and_errors()
         {
-            string text = Fixtures.Config(Settings, Fixtures.Signed(Connections, false), Fixtures.Signed(Settings, false).Replace("blue", "green").Replace("appSettings", "altered"),
+            string text = Fixtures.Config(Fixtures.Settings, Fixtures.Signed(Fixtures.Connections, false), Fixtures.Signed(Fixtures.Settings, false).Replace("blue", "green").Replace("appSettings", "altered"),
                 "<broken configProtectionProvider=\"Broken\"><EncryptedData /></broken>")
                 .Replace("    </providers>", "      <add name=\"Broken\" type=\"No.Such.Provider, Nowhere\" />\n    </providers>");
             Ui.Run(delegate
@@ -101,14 +99,14 @@ namespace Tests
         [Fact]
         public void E3_apply_edits_plain_sections_and_the_root_and_refuses_the_rest()
         {
-            string text = Fixtures.Config(Settings, Fixtures.Signed(Connections, false));
+            string text = Fixtures.Config(Fixtures.Settings, Fixtures.Signed(Fixtures.Connections, false));
             Ui.Run(delegate
             {
                 using (MainForm form = Open(Fixtures.WriteFile(text)))
                 {
                     Select(form, 1);
                     Apply(form, "<add key=\"Colour\" value=\"green\" />");
-                    string edited = text.Replace(Settings, "<appSettings><add key=\"Colour\" value=\"green\" /></appSettings>");
+                    string edited = text.Replace(Fixtures.Settings, "<appSettings><add key=\"Colour\" value=\"green\" /></appSettings>");
                     Assert.Equal(edited, Document(form));
 
                     Apply(form, "<add key=", Ui.Message(""));
@@ -127,7 +125,7 @@ namespace Tests
         [Fact]
         public void E4_sign_and_E6_save_give_a_file_the_application_reads()
         {
-            string path = Fixtures.WriteFile(Fixtures.Config(Settings, Connections));
+            string path = Fixtures.WriteFile(Fixtures.Config(Fixtures.Settings, Fixtures.Connections));
             Ui.Run(delegate
             {
                 using (MainForm form = Open(path))
@@ -155,7 +153,7 @@ namespace Tests
         [Fact]
         public void E4_sign_refuses_a_file_without_the_provider_and_a_bad_key()
         {
-            string text = Fixtures.Config(Settings);
+            string text = Fixtures.Config(Fixtures.Settings);
             Ui.Run(delegate
             {
                 using (MainForm form = Open(Fixtures.WriteFile(Bare)))
@@ -205,7 +203,7 @@ namespace Tests
         [Fact]
         public void E6_save_writes_the_document_back_as_it_is()
         {
-            string text = Fixtures.Config(Settings);
+            string text = Fixtures.Config(Fixtures.Settings);
             string path = Fixtures.WriteFile(text);
             Ui.Run(delegate
             {
@@ -223,7 +221,7 @@ namespace Tests
         public void ElementDialog_adds_into_existing_providers_and_needs_configuration()
         {
             XmlDocument document = new XmlDocument();
-            document.LoadXml(Fixtures.Config(Settings));
+            document.LoadXml(Fixtures.Config(Fixtures.Settings));
             XmlDocument noConfiguration = new XmlDocument();
             noConfiguration.LoadXml("<settings />");
             Ui.Run(delegate

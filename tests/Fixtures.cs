@@ -18,6 +18,8 @@ namespace Tests
     /// </summary>
     internal static class Fixtures
     {
+        public const string Settings = "<appSettings>\n    <add key=\"Colour\" value=\"blue\" />\n  </appSettings>";
+        public const string Connections = "<connectionStrings>\n    <clear />\n    <add name=\"Orders\" connectionString=\"Data Source=orders\" />\n  </connectionStrings>";
         public const string SignerType = "SignatureProtectedConfigurationProvider.SignatureProtectedConfigurationProvider, SignatureProtectedConfigurationProvider";
 
         private static string OutputDir

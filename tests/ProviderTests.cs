@@ -10,14 +10,12 @@ namespace Tests
 {
     public class ProviderTests
     {
-        private const string Settings = "<appSettings>\n    <add key=\"Colour\" value=\"blue\" />\n  </appSettings>";
-        private const string Connections = "<connectionStrings>\n    <clear />\n    <add name=\"Orders\" connectionString=\"Data Source=orders\" />\n  </connectionStrings>";
 
         [Fact]
         public void P1_application_reads_signed_section()
         {
             int exitCode;
-            string output = Fixtures.RunExample(Fixtures.WriteFile(Fixtures.Config(Fixtures.Signed(Settings, false))), out exitCode);
+            string output = Fixtures.RunExample(Fixtures.WriteFile(Fixtures.Config(Fixtures.Signed(Fixtures.Settings, false))), out exitCode);
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Colour = blue", output);
@@ -27,7 +25,7 @@ namespace Tests
         public void P2_application_reads_signed_and_obfuscated_section()
         {
             int exitCode;
-            string output = Fixtures.RunExample(Fixtures.WriteFile(Fixtures.Config(Fixtures.Signed(Connections, true))), out exitCode);
+            string output = Fixtures.RunExample(Fixtures.WriteFile(Fixtures.Config(Fixtures.Signed(Fixtures.Connections, true))), out exitCode);
 
             Assert.Equal(0, exitCode);
             Assert.Contains("Orders = Data Source=orders", output);
@@ -36,7 +34,7 @@ namespace Tests
         [Fact]
         public void P3_application_refuses_altered_section()
         {
-            string altered = Fixtures.Signed(Settings, false).Replace("blue", "green");
+            string altered = Fixtures.Signed(Fixtures.Settings, false).Replace("blue", "green");
             int exitCode;
             string output = Fixtures.RunExample(Fixtures.WriteFile(Fixtures.Config(altered)), out exitCode);
 
@@ -53,10 +51,10 @@ namespace Tests
         [Fact]
         public void P3_refuses_what_is_not_genuine()
         {
-            XmlNode other = SignatureProvider.Write(Fixtures.SignedData(Settings, false).OwnerDocument.CreateElement("x"), new RSACryptoServiceProvider(1024), false);
+            XmlNode other = SignatureProvider.Write(new XmlDocument().CreateElement("x"), new RSACryptoServiceProvider(1024), false);
             Assert.Equal("The signed configuration section has been altered and could not be verified.", RefusalOf(other));
 
-            XmlNode obfuscated = Fixtures.SignedData(Settings, true);
+            XmlNode obfuscated = Fixtures.SignedData(Fixtures.Settings, true);
             obfuscated["SignedInfo"].InnerText = "not*base64";
             Assert.Equal("Encrypted XML data is invalid.", RefusalOf(obfuscated));
             obfuscated["SignedInfo"].InnerText = Convert.ToBase64String(new byte[15]);
@@ -64,7 +62,7 @@ namespace Tests
 
             foreach (string part in new string[] { "SignedInfo", "SignatureValue" })
             {
-                XmlNode data = Fixtures.SignedData(Settings, false);
+                XmlNode data = Fixtures.SignedData(Fixtures.Settings, false);
                 data.RemoveChild(data[part]);
                 Assert.Equal("EncryptedData XML is not in required format.", RefusalOf(data));
             }
@@ -80,7 +78,7 @@ namespace Tests
 
             Assert.Equal("Signer", provider.Name);
             Assert.Equal("signed sections", provider.Description);
-            NotSupportedException refusal = Assert.Throws<NotSupportedException>(() => provider.Encrypt(Fixtures.SignedData(Settings, false)));
+            NotSupportedException refusal = Assert.Throws<NotSupportedException>(() => provider.Encrypt(Fixtures.SignedData(Fixtures.Settings, false)));
             Assert.Equal("Provider is read only and cannot perform encryption.", refusal.Message);
         }
     }

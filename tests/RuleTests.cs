@@ -10,7 +10,6 @@ namespace Tests
 {
     public class RuleTests
     {
-        private const string Settings = "<appSettings>\n    <add key=\"Colour\" value=\"blue\" />\n  </appSettings>";
 
         private static XmlDocument Load(string text)
         {
@@ -53,7 +52,7 @@ namespace Tests
             Stubs.EncryptingProtectedConfigurationProvider stub = new Stubs.EncryptingProtectedConfigurationProvider();
             stub.Initialize("Stub", new NameValueCollection());
             string encrypted = "<secret configProtectionProvider=\"Stub\">" + stub.Encrypt(Load("<secret><add key=\"k\" value=\"1\" /></secret>").DocumentElement).OuterXml + "</secret>";
-            string text = Fixtures.Config(Settings, Fixtures.Signed(Settings.Replace("appSettings", "signed"), false), encrypted)
+            string text = Fixtures.Config(Fixtures.Settings, Fixtures.Signed(Fixtures.Settings.Replace("appSettings", "signed"), false), encrypted)
                 .Replace("    </providers>", "      <add name=\"Stub\" type=\"Stubs.EncryptingProtectedConfigurationProvider, Tests\" />\n    </providers>");
             XmlDocument document = Load(text);
             XmlElement configuration = document.DocumentElement;
