@@ -154,6 +154,7 @@ namespace Tests
         public void E4_sign_refuses_a_file_without_the_provider_and_a_bad_key()
         {
             string text = Fixtures.Config(Fixtures.Settings);
+            Form shown = null;
             Ui.Run(delegate
             {
                 using (MainForm form = Open(Fixtures.WriteFile(Bare)))
@@ -167,7 +168,8 @@ namespace Tests
                     Ui.Answer(() => Ui.Menu(form, "signToolStripMenuItem"),
                         EnterKey("<RSAKeyValue>"), Ui.Message("Invalid XML"),
                         EnterKey("<RSAKeyValue />"), Ui.Message("Invalid RSA Public/Private key XML"),
-                        dialog => Ui.Click(dialog, "cancelButton"));
+                        dialog => Ui.Click(shown = dialog, "cancelButton"));
+                    Assert.True(shown.IsDisposed);
                     Assert.Equal(text, Document(form));
                     Assert.Equal("appSettings", Root(form).Nodes[1].Text);
                 }
@@ -222,15 +224,21 @@ namespace Tests
         {
             XmlDocument document = new XmlDocument();
             document.LoadXml(Fixtures.Config(Fixtures.Settings));
+            XmlDocument noProviders = new XmlDocument();
+            noProviders.LoadXml("<configuration><configProtectedData /></configuration>");
             XmlDocument noConfiguration = new XmlDocument();
             noConfiguration.LoadXml("<settings />");
+            Form shown = null;
             Ui.Run(delegate
             {
                 Ui.Answer(() => ElementDialog.Show(null, document), delegate (Form dialog)
                 {
+                    shown = dialog;
                     Ui.Find<TextBox>(dialog, "nameTxtbox").Text = "Second";
                     Ui.Click(dialog, "addToConfigButton");
                 });
+                Assert.True(shown.IsDisposed);
+                Ui.Answer(() => ElementDialog.Show(null, noProviders), dialog => Ui.Click(dialog, "addToConfigButton"));
                 Ui.Answer(() => ElementDialog.Show(null, noConfiguration),
                     dialog => Ui.Click(dialog, "addToConfigButton"),
                     Ui.Message("configuration section does not exist. Create configuration section and try again."));
@@ -238,6 +246,8 @@ namespace Tests
             Assert.Equal(new string[] { "Signer", "Second" }, document.SelectNodes("/configuration/configProtectedData/providers/add/@name").Cast<XmlNode>().Select(n => n.Value));
             Assert.Equal(1, document.SelectNodes("/configuration/configProtectedData").Count);
             Assert.Equal("<settings />", noConfiguration.OuterXml);
+            Assert.Equal(1, noProviders.SelectNodes("/configuration/configProtectedData").Count);
+            Assert.Equal(1, noProviders.SelectNodes("/configuration/configProtectedData/providers/add").Count);
         }
     }
 }

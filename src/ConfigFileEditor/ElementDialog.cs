@@ -39,10 +39,12 @@ namespace ConfigFileEditor
         public static System.Windows.Forms.DialogResult Show(System.Windows.Forms.IWin32Window Owner, XmlDocument ConfigFile)
         {
             configFile = ConfigFile;
-            ElementDialog form = new ElementDialog();
-            form.ShowDialog(Owner);
+            using (ElementDialog form = new ElementDialog())
+            {
+                form.ShowDialog(Owner);
 
-            return form.DialogResult;
+                return form.DialogResult;
+            }
         }
 
         private void closeButton_Click(object sender, System.EventArgs e)
@@ -118,7 +120,16 @@ namespace ConfigFileEditor
                 else
                 {          
                     XmlNode root = providers[providers.Count-1];
-                    root.AppendChild(root.OwnerDocument.ImportNode(doc.DocumentElement, true));
+                    // an existing configProtectedData element only lacks the providers element
+                    XmlNode protectedData = root["configProtectedData"];
+                    if (protectedData == null)
+                    {
+                        root.AppendChild(root.OwnerDocument.ImportNode(doc.DocumentElement, true));
+                    }
+                    else
+                    {
+                        protectedData.AppendChild(root.OwnerDocument.ImportNode(doc.DocumentElement["providers"], true));
+                    }
                 }
             }
             else

@@ -33,10 +33,12 @@ namespace ConfigFileEditor
         /// <returns>DialogResult ok or cancel</returns>
         public static DialogResult Show(System.Windows.Forms.IWin32Window Owner)
         {
-            KeyInputDialog form = new KeyInputDialog();
-            form.ShowDialog(Owner);
+            using (KeyInputDialog form = new KeyInputDialog())
+            {
+                form.ShowDialog(Owner);
 
-            return form.DialogResult;
+                return form.DialogResult;
+            }
         }
 
         private void KeyInputDialog_Load(object sender, System.EventArgs e)
@@ -58,6 +60,7 @@ namespace ConfigFileEditor
             }
             catch
             {
+                rsa.Dispose();
                 MessageBox.Show(this, "Invalid XML");
                 keyTextBox.SelectAll();
                 keyTextBox.Focus();
@@ -69,6 +72,7 @@ namespace ConfigFileEditor
             }
             catch
             {
+                rsa.Dispose();
                 MessageBox.Show(this, "Invalid RSA Public/Private key XML");
                 keyTextBox.SelectAll();
                 keyTextBox.Focus();

@@ -54,14 +54,16 @@ namespace SignatureProtectedConfigurationProvider
                 throw new System.Security.SecurityException("Public key is invalid.");
             }
 
-            RSACryptoServiceProvider RSAAlg = new RSACryptoServiceProvider();
-            RSAParameters RSAKeyInfo = Utils.FillRSAParameters(key);
+            using (RSACryptoServiceProvider RSAAlg = new RSACryptoServiceProvider())
+            {
+                RSAParameters RSAKeyInfo = Utils.FillRSAParameters(key);
 
-            RSAAlg.ImportParameters(RSAKeyInfo);
-            Utils.ZeroFill(RSAKeyInfo.Exponent);
-            Utils.ZeroFill(RSAKeyInfo.Modulus);
+                RSAAlg.ImportParameters(RSAKeyInfo);
+                Utils.ZeroFill(RSAKeyInfo.Exponent);
+                Utils.ZeroFill(RSAKeyInfo.Modulus);
 
-            return (Read(encryptedNode, RSAAlg));
+                return (Read(encryptedNode, RSAAlg));
+            }
         }
 
         /// <include file='SignatureProtectedConfigurationProvider.doc.xml' path='doc/class[@name="ConfigurationHelpers.SignatureProtectedConfigurationProvider"]/Encrypt/docs/*'  />
