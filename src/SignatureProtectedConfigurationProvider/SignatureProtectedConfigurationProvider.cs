@@ -22,7 +22,7 @@ namespace SignatureProtectedConfigurationProvider
 
             if (Config["description"] != null)
             {
-                _desc = Config["description"].ToString();
+                _desc = Config["description"];
             }
         }
 
@@ -119,8 +119,7 @@ namespace SignatureProtectedConfigurationProvider
                 }
             }
 
-            RSACryptoServiceProvider RSAKey = RSAAlg;
-            RSAParameters Key = RSAKey.ExportParameters(false);
+            RSAParameters Key = RSAAlg.ExportParameters(false);
 
             string data;
             byte[] raw;
@@ -166,7 +165,7 @@ namespace SignatureProtectedConfigurationProvider
                 data = SignedInfoNode.InnerXml;
             }
 
-            if (RSAKey.VerifyData(Encoding.UTF8.GetBytes(Utils.StripXMLWhiteSpace(data)), typeof(SHA1CryptoServiceProvider),
+            if (RSAAlg.VerifyData(Encoding.UTF8.GetBytes(Utils.StripXMLWhiteSpace(data)), typeof(SHA1CryptoServiceProvider),
                 Convert.FromBase64String(Utils.StripWhiteSpace(SignatureNode.InnerXml))) == false)
             {
                 throw new System.Security.SecurityException("The signed configuration section has been altered and could not be verified.");

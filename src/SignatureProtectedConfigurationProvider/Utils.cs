@@ -62,14 +62,11 @@ namespace SignatureProtectedConfigurationProvider
         internal static string StripWhiteSpace(string Text)
         {
             StringBuilder newText = new StringBuilder();
-            char curChar;
             foreach(char ch in Text)
             {
-                curChar = ch;
-                
-                if (!char.IsWhiteSpace(curChar))
+                if (!char.IsWhiteSpace(ch))
                 {
-                    newText.Append(curChar);
+                    newText.Append(ch);
                 }
             }
             return newText.ToString();
