@@ -55,7 +55,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E1_open_lists_the_sections()
+        public void Open_lists_the_sections()
         {
             string text = Fixtures.Config(Fixtures.Settings, Fixtures.Signed(Fixtures.Connections, false));
             Ui.Run(delegate
@@ -72,7 +72,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E2_view_shows_verified_contents_and_errors()
+        public void View_shows_verified_contents_and_errors()
         {
             string text = Fixtures.Config(Fixtures.Settings, Fixtures.Signed(Fixtures.Connections, false), Fixtures.Signed(Fixtures.Settings, false).Replace("blue", "green").Replace("appSettings", "altered"),
                 "<broken configProtectionProvider=\"Broken\"><EncryptedData /></broken>")
@@ -97,7 +97,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E3_apply_edits_plain_sections_and_the_root_and_refuses_the_rest()
+        public void Apply_edits_plain_sections_and_the_root_and_refuses_the_rest()
         {
             string text = Fixtures.Config(Fixtures.Settings, Fixtures.Signed(Fixtures.Connections, false));
             Ui.Run(delegate
@@ -123,7 +123,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E4_sign_and_E6_save_give_a_file_the_application_reads()
+        public void Sign_and_save_give_a_file_the_application_reads()
         {
             string path = Fixtures.WriteFile(Fixtures.Config(Fixtures.Settings, Fixtures.Connections));
             Ui.Run(delegate
@@ -151,7 +151,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E4_sign_refuses_a_file_without_the_provider_and_a_bad_key()
+        public void Sign_refuses_a_file_without_the_provider_and_a_bad_key()
         {
             string text = Fixtures.Config(Fixtures.Settings);
             Form shown = null;
@@ -177,7 +177,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E5_provider_element_is_generated_copied_and_added()
+        public void Provider_element_is_generated_copied_and_added()
         {
             Ui.Run(delegate
             {
@@ -203,7 +203,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E6_save_writes_the_document_back_as_it_is()
+        public void Save_writes_the_document_back_as_it_is()
         {
             string text = Fixtures.Config(Fixtures.Settings);
             string path = Fixtures.WriteFile(text);

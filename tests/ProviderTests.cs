@@ -12,7 +12,7 @@ namespace Tests
     {
 
         [Fact]
-        public void P1_application_reads_signed_section()
+        public void Application_reads_signed_section()
         {
             int exitCode;
             string output = Fixtures.RunExample(Fixtures.WriteFile(Fixtures.Config(Fixtures.Signed(Fixtures.Settings, false))), out exitCode);
@@ -22,7 +22,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P2_application_reads_signed_and_obfuscated_section()
+        public void Application_reads_signed_and_obfuscated_section()
         {
             int exitCode;
             string output = Fixtures.RunExample(Fixtures.WriteFile(Fixtures.Config(Fixtures.Signed(Fixtures.Connections, true))), out exitCode);
@@ -32,7 +32,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P3_application_refuses_altered_section()
+        public void Application_refuses_altered_section()
         {
             string altered = Fixtures.Signed(Fixtures.Settings, false).Replace("blue", "green");
             int exitCode;
@@ -49,7 +49,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P3_refuses_what_is_not_genuine()
+        public void Provider_refuses_what_is_not_genuine()
         {
             XmlNode other = SignatureProvider.Write(new XmlDocument().CreateElement("x"), new RSACryptoServiceProvider(1024), false);
             Assert.Equal("The signed configuration section has been altered and could not be verified.", RefusalOf(other));
@@ -69,7 +69,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P3_provider_is_read_only_and_keeps_its_name()
+        public void Provider_is_read_only_and_keeps_its_name()
         {
             SignatureProvider provider = new SignatureProvider();
             NameValueCollection config = new NameValueCollection();
