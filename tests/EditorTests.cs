@@ -186,7 +186,7 @@ namespace Tests
                     Ui.Answer(() => Ui.Menu(form, "providerElementToolStripMenuItem"), delegate (Form dialog)
                     {
                         Ui.Find<TextBox>(dialog, "nameTxtbox").Text = "Signer";
-                        string element = Ui.Find<TextBox>(dialog, "keyTextBox").Text;
+                        string element = Ui.Find<TextBox>(dialog, "elementTextBox").Text;
                         Assert.Contains("<add name=\"Signer\" type=\"" + Fixtures.SignerType + "\"", element);
                         Ui.Find<Button>(dialog, "clipButton").PerformClick();
                         Assert.Equal(element, Clipboard.GetText());

@@ -14,7 +14,7 @@ namespace ConfigFileEditor
         private System.Windows.Forms.Label label1;
         private System.Windows.Forms.Button clipButton;
         private System.Windows.Forms.Button closeButton;
-        private System.Windows.Forms.TextBox keyTextBox;
+        private System.Windows.Forms.TextBox elementTextBox;
         private System.Windows.Forms.TextBox nameTxtbox;
         private System.Windows.Forms.Label labelName;
         private System.Windows.Forms.TextBox descTxtBox;
@@ -49,13 +49,13 @@ namespace ConfigFileEditor
 
         private void closeButton_Click(object sender, System.EventArgs e)
         {
-            text = keyTextBox.Text;
+            text = elementTextBox.Text;
         }
 
         private void clipButton_Click(object sender, System.EventArgs e)
         {
             Clipboard.Clear();
-            Clipboard.SetText(keyTextBox.Text);
+            Clipboard.SetText(elementTextBox.Text);
         }
 
         private void ElementDialog_Load(object sender, System.EventArgs e)
@@ -81,7 +81,7 @@ namespace ConfigFileEditor
                 add.Attributes.Append(doc.CreateAttribute("description")).Value = descTxtBox.Text;
                 doc["configProtectedData"]["providers"].AppendChild(doc.CreateTextNode("\r\n\t"));
                 doc.AppendChild(doc.CreateWhitespace("\r\n"));
-                keyTextBox.Text = doc.OuterXml;
+                elementTextBox.Text = doc.OuterXml;
             }
             catch(Exception error)
             {
@@ -108,7 +108,7 @@ namespace ConfigFileEditor
         {
             XmlDocument doc = new XmlDocument();
             doc.PreserveWhitespace = true;
-            doc.LoadXml(keyTextBox.Text);
+            doc.LoadXml(elementTextBox.Text);
             XmlNodeList providers = configFile.SelectNodes("/configuration/configProtectedData/providers");
             if (providers.Count == 0)
             {
@@ -157,7 +157,7 @@ namespace ConfigFileEditor
             this.label1 = new System.Windows.Forms.Label();
             this.clipButton = new System.Windows.Forms.Button();
             this.closeButton = new System.Windows.Forms.Button();
-            this.keyTextBox = new System.Windows.Forms.TextBox();
+            this.elementTextBox = new System.Windows.Forms.TextBox();
             this.nameTxtbox = new System.Windows.Forms.TextBox();
             this.labelName = new System.Windows.Forms.Label();
             this.descTxtBox = new System.Windows.Forms.TextBox();
@@ -197,18 +197,18 @@ namespace ConfigFileEditor
             this.closeButton.UseVisualStyleBackColor = true;
             this.closeButton.Click += new System.EventHandler(this.closeButton_Click);
             // 
-            // keyTextBox
+            // elementTextBox
             // 
-            this.keyTextBox.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            this.elementTextBox.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.keyTextBox.Location = new System.Drawing.Point(12, 100);
-            this.keyTextBox.Multiline = true;
-            this.keyTextBox.Name = "keyTextBox";
-            this.keyTextBox.ReadOnly = true;
-            this.keyTextBox.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
-            this.keyTextBox.Size = new System.Drawing.Size(419, 111);
-            this.keyTextBox.TabIndex = 4;
+            this.elementTextBox.Location = new System.Drawing.Point(12, 100);
+            this.elementTextBox.Multiline = true;
+            this.elementTextBox.Name = "elementTextBox";
+            this.elementTextBox.ReadOnly = true;
+            this.elementTextBox.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
+            this.elementTextBox.Size = new System.Drawing.Size(419, 111);
+            this.elementTextBox.TabIndex = 4;
             // 
             // nameTxtbox
             // 
@@ -269,7 +269,7 @@ namespace ConfigFileEditor
             this.Controls.Add(this.descTxtBox);
             this.Controls.Add(this.labelName);
             this.Controls.Add(this.nameTxtbox);
-            this.Controls.Add(this.keyTextBox);
+            this.Controls.Add(this.elementTextBox);
             this.Controls.Add(this.closeButton);
             this.Controls.Add(this.clipButton);
             this.Controls.Add(this.label1);
